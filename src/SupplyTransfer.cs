@@ -35,17 +35,24 @@ internal static class SupplyTransfer
     // Only the local owner of a station's network object transfers into it.
     private static bool HasLocalOwnership(ZNetView networkView) => networkView.IsOwner();
 
-    internal static void FireplaceInteracted(Fireplace fireplace, Humanoid user, bool interactionReady, bool vanillaHandled)
+    // Adds one fuel item from eligible nearby storage when the player carries none and the fire
+    // can be refilled. Alt never counts, and a held repeat only once the fire's hold interval has
+    // passed; a handled repeat sets the last use time as Interact would. Returning true lets the
+    // patch skip Interact, with result as its return value.
+    internal static bool TryHandleFireplaceFuel(
+        Fireplace fireplace, Humanoid user, bool hold, bool alt, out bool result)
     {
-        if (!interactionReady || vanillaHandled || !SupplyFromStoragePlugin.FuelAutomationEnabled ||
-            user != Player.m_localPlayer || user is not Player player ||
-            !ReadyToCheck(_fuelChecks, fireplace))
-            return;
+        result = false;
+        if (alt || hold && Time.time - fireplace.m_lastUseTime < fireplace.m_holdRepeatInterval ||
+            user is not Player player || !CanUse(fireplace, player) || !fireplace.m_canRefill ||
+            fireplace.m_infiniteFuel || ReadFireplaceFuel(fireplace) > fireplace.m_maxFuel - 1) return false;
 
-        Defer(_fuelChecks, fireplace,
-            CanUse(fireplace, player)
-                ? TransferFireplaceFuel(fireplace, player, NearbyStorage.Find(player))
-                : TransferResult.NotReady);
+        var fuelName = fireplace.m_fuelItem?.m_itemData?.m_shared?.m_name;
+        result = TryHandleFuelRequest(fireplace, user, null, fuelName,
+            localPlayer => TransferFireplaceFuel(
+                fireplace, localPlayer, NearbyStorage.Find(localPlayer)));
+        if (result && hold) fireplace.m_lastUseTime = Time.time;
+        return result;
     }
 
     // Adds one fuel item from eligible nearby storage when the player carries none and the
@@ -79,9 +86,12 @@ internal static class SupplyTransfer
     {
         handledResult = false;
         if (item != null || !SupplyFromStoragePlugin.ProcessingAutomationEnabled ||
-            user != Player.m_localPlayer || user is not Player player ||
-            HasProcessableInventoryItem(smelter, player))
+            user != Player.m_localPlayer || user is not Player player)
             return false;
+
+        // Input selection, where it applies, decides before the inventory-first check.
+        if (ProcessorInputSelection.TryHandle(smelter, player, out handledResult)) return true;
+        if (HasProcessableInventoryItem(smelter, player)) return false;
 
         if (!CanUse(smelter, player))
         {
@@ -175,6 +185,33 @@ internal static class SupplyTransfer
         if (accepted.Count == 0) return TransferResult.NoItems;
         if (smelter.GetQueueSize() >= smelter.m_maxOre) return TransferResult.Full;
 
+        return TransferAcceptedInput(smelter, player, sources, accepted);
+    }
+
+    // Moves one item of that prefab into the station: from the player's inventory first, through
+    // the game's own handler, else from the nearest accessible storage.
+    internal static TransferResult TransferSelectedInput(
+        Smelter smelter, Player player, IReadOnlyList<Container> sources, string prefabName)
+    {
+        var input = smelter?.m_conversion?.FirstOrDefault(conversion => conversion?.m_from?.name == prefabName)?.m_from;
+        if (!CanUse(smelter, player) || input?.m_itemData?.m_shared == null || !smelter!.IsItemAllowed(prefabName))
+            return TransferResult.NotReady;
+        if (smelter.GetQueueSize() >= smelter.m_maxOre) return TransferResult.Full;
+
+        var itemName = input.m_itemData.m_shared.m_name;
+        var carried = player.GetInventory()?.GetAllItems()
+            .FirstOrDefault(item => item?.m_shared?.m_name == itemName && item.m_stack > 0);
+        if (carried != null)
+            return smelter.OnAddOre(smelter.m_addOreSwitch!, player, carried)
+                ? TransferResult.Transferred : TransferResult.Failed;
+
+        return TransferAcceptedInput(smelter, player, sources, [new AcceptedInput(prefabName, itemName)]);
+    }
+
+    // The first stored item that matches an accepted input, nearest container first, goes in.
+    private static TransferResult TransferAcceptedInput(
+        Smelter smelter, Player player, IReadOnlyList<Container> sources, List<AcceptedInput> accepted)
+    {
         foreach (var container in sources)
         {
             if (!TryGetInventory(container, player, out var inventory)) continue;
