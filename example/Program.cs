@@ -9,7 +9,7 @@ using System.Linq;
 using SupplyFromStorage.Example;
 using UnityEngine;
 
-const string Usage = "usage: chest NAME METRES [PREFAB COUNT]... | give PREFAB COUNT | build NAME KIND METRES | fuel NAME [TIMES] | " +
+const string Usage = "usage: chest NAME METRES [private] [PREFAB COUNT]... | give PREFAB COUNT | build NAME KIND METRES | fuel NAME [TIMES] | " +
     "input NAME [TIMES] | aim NAME | key KEYCODE | click N | wait SECONDS | show  (kinds: campfire oven smelter blastfurnace kiln refinery windmill spinningwheel ram)";
 
 using var world = new World();
@@ -25,6 +25,7 @@ while ((line = Console.ReadLine()) != null)
         Console.WriteLine(Usage);
         continue;
     }
+    if (words[0] == "show") continue;
     foreach (string drawn in GUILayout.drawn) Console.WriteLine("  | " + drawn);
 }
 
@@ -35,10 +36,14 @@ bool Play(string[] words)
     bool repeated = words.Length < 3 || int.TryParse(words[2], out times);
     switch (words[0])
     {
-        case "chest" when words.Length >= 3 && words.Length % 2 == 1 && Number(words[2], out float metres):
-            var items = Enumerable.Range(0, (words.Length - 3) / 2).Select(index => (words[3 + 2 * index], int.TryParse(words[4 + 2 * index], out int count) ? count : -1)).ToArray();
+        case "chest" when words.Length >= 3 && Number(words[2], out float metres):
+            int first = words.Length > 3 && words[3] == "private" ? 4 : 3;
+            if ((words.Length - first) % 2 == 1) return false;
+            var items = Enumerable.Range(0, (words.Length - first) / 2)
+                .Select(index => (words[first + 2 * index], int.TryParse(words[first + 1 + 2 * index], out int count) ? count : -1)).ToArray();
             if (items.Any(item => item.Item2 <= 0)) return false;
-            world.Chest(name, metres, items);
+            // A private chest that another player built.
+            world.Chest(name, metres, items).m_private = first == 4;
             world.Frame();
             return true;
         case "give" when words.Length == 3 && int.TryParse(words[2], out int given) && given > 0:

@@ -111,7 +111,10 @@ namespace UnityEngine
         /// <summary>Calls the named Unity message (Awake, Update, OnGUI...) on every component that has it.</summary>
         public void SendMessage(string methodName)
         {
-            foreach (Component component in Components.ToArray()) Send(component, methodName);
+            foreach (Component component in Components.ToArray())
+            {
+                if (component) Send(component, methodName);
+            }
         }
 
         internal void Send(Component component, string methodName)
