@@ -36,8 +36,6 @@ namespace SupplyFromStorage.Example
         /// <summary>Each station by name: a Fireplace, CookingStation or Smelter, and what E on its fuel aims at.</summary>
         public Dictionary<string, (MonoBehaviour Station, GameObject FuelSlot)> Stations { get; } = [];
 
-        public static readonly string[] Kinds = ["campfire", "oven", "smelter", "blastfurnace", "kiln", "refinery", "windmill", "spinningwheel", "ram"];
-
         /// <summary>A stack of the item that the prefab of this name drops; the player knows its material.</summary>
         public ItemDrop.ItemData Item(string prefab, int count)
         {
@@ -55,7 +53,7 @@ namespace SupplyFromStorage.Example
             return chest;
         }
 
-        /// <summary>Places a station of one of the Kinds; false for an unknown kind.</summary>
+        /// <summary>Places a station of that kind; false for an unknown kind.</summary>
         public bool Build(string name, string kind, float metres)
         {
             switch (kind)
