@@ -37,7 +37,7 @@ namespace SupplyFromStorage.Example
         public Dictionary<string, (MonoBehaviour Station, GameObject FuelSlot)> Stations { get; } = [];
 
         /// <summary>A stack of the item that the prefab of this name drops; the player knows its material.</summary>
-        public ItemDrop.ItemData Item(string prefab, int count)
+        private ItemDrop.ItemData Item(string prefab, int count)
         {
             ItemDrop drop = Prefab(prefab);
             return new ItemDrop.ItemData { m_shared = drop.m_itemData.m_shared, m_stack = count, m_dropPrefab = drop.gameObject };

@@ -25,20 +25,16 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
