@@ -65,7 +65,8 @@ namespace SupplyFromStorage
         /// <summary>
         /// Maps a preference entry to the value that could not be saved. While the entry still
         /// holds exactly that value, LoadPreferences keeps preferences null; once the value
-        /// changes, the entry is dropped and the value is parsed again.
+        /// changes, the entry is dropped and the value is parsed again. A later successful save
+        /// drops it too.
         /// </summary>
         private readonly Dictionary<ConfigEntry<string>, string> _failedPreferenceSaves = new Dictionary<ConfigEntry<string>, string>();
         private Harmony _harmony;
@@ -367,9 +368,11 @@ namespace SupplyFromStorage
             try
             {
                 // The value is set in memory before Save. If Save throws, PreferenceSaveFailed
-                // records this new value, so it stays blocked until the setting changes.
+                // records this new value, so it stays blocked until the setting changes or a
+                // later save succeeds.
                 _processorPreferences.Value = preferences.Serialize();
                 Config.Save();
+                _failedPreferenceSaves.Remove(_processorPreferences);
                 // Keeps LoadPreferences from parsing again the string just written; the object it
                 // came from is used directly.
                 _loadedPreferences = _processorPreferences.Value;
