@@ -62,7 +62,7 @@ namespace SupplyFromStorage
         internal static bool IsDiscovered(Smelter station, Player player, string prefabName)
         {
             string? material = station.m_conversion?.FirstOrDefault(conversion => conversion?.m_from?.name == prefabName)?.m_from?.m_itemData?.m_shared?.m_name;
-            return !string.IsNullOrEmpty(material) && player.IsMaterialKnown(material!);
+            return !string.IsNullOrEmpty(material) && player.IsMaterialKnown(material);
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace SupplyFromStorage
                     sources.Any(source => NearbyStorage.IsAccessible(source, player) && source.IsOwner() &&
                         InputPreviewItem.Count(source.GetInventory(), name) > 0))
                 .ToList();
-            string? selected = Session.Resolve(Preferences!, candidates);
+            string? selected = Session.Resolve(Preferences, candidates);
             // A null selection means either no candidates or every candidate is excluded by
             // preference, and the message below tells these cases apart.
             if (selected == null)
@@ -168,7 +168,7 @@ namespace SupplyFromStorage
         {
             string? material = station.m_conversion?.FirstOrDefault(conversion => conversion?.m_from?.name == prefabName)?.m_from?.m_itemData?.m_shared?.m_name;
             // Uses a generic label when no matching conversion or material name is found.
-            return !string.IsNullOrEmpty(material) ? Localization.instance.Localize(material!) : "selected item";
+            return !string.IsNullOrEmpty(material) ? Localization.instance.Localize(material) : "selected item";
         }
 
         private static void Notify(Player player, string message)
@@ -195,7 +195,7 @@ namespace SupplyFromStorage
                 !station.isActiveAndEnabled || station.m_nview == null || !station.m_nview.IsValid() || !station.m_nview.IsOwner() ||
                 station.m_addOreSwitch == null || hover!.GetComponentInParent<Switch>() != station.m_addOreSwitch ||
                 station.m_conversion == null ||
-                (station.transform.position - player!.transform.position).sqrMagnitude > 400f ||
+                (station.transform.position - player.transform.position).sqrMagnitude > 400f ||
                 !PrivateArea.CheckAccess(station.transform.position, 0f, false, false))
             {
                 return null;

@@ -246,7 +246,7 @@ internal static class SupplyTransfer
         if (item != null || !SupplyFromStoragePlugin.FuelAutomationEnabled ||
             user != Player.m_localPlayer || user is not Player player ||
             string.IsNullOrEmpty(fuelName) || player.GetInventory() is not Inventory inventory ||
-            inventory.HaveItem(fuelName!, true) || !CanUse(station, player) ||
+            inventory.HaveItem(fuelName, true) || !CanUse(station, player) ||
             !ReadyToCheck(_fuelChecks, station))
             return false;
 
