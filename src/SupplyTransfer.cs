@@ -220,16 +220,16 @@ internal static class SupplyTransfer
             {
                 if (item is not { m_shared: not null } || item.m_stack <= 0) continue;
 
-                foreach (var source in accepted)
+                foreach (var input in accepted)
                 {
-                    if (item.m_shared.m_name != source.ItemName) continue;
+                    if (item.m_shared.m_name != input.ItemName) continue;
 
                     var before = smelter.GetQueueSize();
                     return ConsumeOne(
                             container, inventory, player, smelter, item,
-                            () => smelter.IsItemAllowed(source.PrefabName) &&
+                            () => smelter.IsItemAllowed(input.PrefabName) &&
                                 smelter.GetQueueSize() < smelter.m_maxOre,
-                            () => smelter.RPC_AddOre(player.GetPlayerID(), source.PrefabName, false),
+                            () => smelter.RPC_AddOre(player.GetPlayerID(), input.PrefabName, false),
                             () => smelter.GetQueueSize() == before + 1)
                         ? TransferResult.Transferred : TransferResult.Failed;
                 }
