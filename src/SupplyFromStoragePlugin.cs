@@ -250,7 +250,6 @@ namespace SupplyFromStorage
             SupplyTransfer.Clear();
             NearbyStorage.Clear();
             _harmony?.UnpatchSelf();
-            // Log is cleared only if it still refers to this plugin's logger.
             if (Log == Logger) { Log = null; }
         }
 

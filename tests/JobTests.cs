@@ -1,5 +1,5 @@
 /*
- * One test a job of the plug-in (shared/PLAN.md lists them), each played as the example plays it.
+ * One test a job of the plug-in, each played as the example plays it.
  */
 using System.IO;
 using System.Linq;
